@@ -37,8 +37,7 @@ namespace MorrowindPatch
 				path="";
 			}
 
-			PatchForm pf = new PatchForm(path);
-			Application.Run(pf);
+			Application.Run(new PatchForm(path));
 		}
 	}
 }
